@@ -6,7 +6,7 @@ namespace MosaicRoll.ThreeD.Tests;
 
 public class RunTests
 {
-    /// <summary>A new run moved onto a 3 × 3 board with an empty board, as from stage 1 on.</summary>
+    /// <summary>A new run on an empty 3 × 3 board, as from stage 1 on.</summary>
     static Run Wide(params Perk[] perks)
     {
         Run run = Run.New(new Random(1));

@@ -11,7 +11,16 @@ public class ProfileTests : IDisposable
 
     public void Dispose() { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
 
-    string File(string name) { return Path.Combine(folder, name); }
+    string PathOf(string name) { return Path.Combine(folder, name); }
+
+    /// <summary>An earlier edition's stage-0 run that reached its goal with 2, 3, 4 on the top row.</summary>
+    static MosaicRoll.Run LegacyReward()
+    {
+        MosaicRoll.Run old = MosaicRoll.Run.New(new Random(1));
+        old.Points = 45;
+        old.Place(0, 0); old.Place(1, 1); old.Place(2, 2); old.Commit(new Random(2));
+        return old;
+    }
 
     [Fact]
     public void TheSoundSettingIsRemembered()
@@ -31,17 +40,17 @@ public class ProfileTests : IDisposable
         Run run = Run.New(new Random(1));
         run.Place(0, 0);
         profile.Save(run);
-        Assert.True(System.IO.File.Exists(File("taller-a.json")));
+        Assert.True(File.Exists(PathOf("taller-a.json")));
         run.Place(1, 1); run.Commit(new Random(2));
         profile.Save(run);
-        Assert.True(System.IO.File.Exists(File("taller-b.json")));
+        Assert.True(File.Exists(PathOf("taller-b.json")));
 
         Run loaded = new WorkshopProfile(folder).Load(new Random(3));
         Assert.Equal((5, 3, 2), (loaded.Points, loaded.Turns, loaded.Board.Count(die => die != null && die.Stone)));
         Assert.Equal(run.Hand.Select(die => die.BagId), loaded.Hand.Select(die => die.BagId));
 
         // A damaged newer file is passed over for the older one, and so is a tampered run.
-        System.IO.File.WriteAllText(File("taller-b.json"), "{\"Revision\":1,\"Ru");
+        File.WriteAllText(PathOf("taller-b.json"), "{\"Revision\":1,\"Ru");
         Run older = profile.Load(new Random(3));
         Assert.Equal((0, 1), (older.Points, older.Placed));
         Run tampered = Run.New(new Random(1));
@@ -66,16 +75,14 @@ public class ProfileTests : IDisposable
     public void DamagedSavesDoNotBringBackAnEarlierEditionsRun()
     {
         new MosaicRoll.Profile(folder).Save(MosaicRoll.Run.New(new Random(1)));
-        System.IO.File.WriteAllText(File("taller-a.json"), "not json");
+        File.WriteAllText(PathOf("taller-a.json"), "not json");
         Assert.Null(new WorkshopProfile(folder).Load(new Random(1)));
     }
 
     [Fact]
     public void AnEarlierEditionsRunIsImported()
     {
-        MosaicRoll.Run old = MosaicRoll.Run.New(new Random(1));
-        old.Points = 45;
-        old.Place(0, 0); old.Place(1, 1); old.Place(2, 2); old.Commit(new Random(2));
+        MosaicRoll.Run old = LegacyReward();
         old.Advance(MosaicRoll.Perk.Relief, new Random(3));
         old.Place(0, 0); old.Place(1, 4); old.Commit(new Random(4));
         new MosaicRoll.Profile(folder).Save(old);
@@ -93,9 +100,7 @@ public class ProfileTests : IDisposable
     [Fact]
     public void AnEarlierEditionsRewardOpensTheShop()
     {
-        MosaicRoll.Run old = MosaicRoll.Run.New(new Random(1));
-        old.Points = 45;
-        old.Place(0, 0); old.Place(1, 1); old.Place(2, 2); old.Commit(new Random(2));
+        MosaicRoll.Run old = LegacyReward();
         Assert.Equal(MosaicRoll.Phase.Reward, old.Phase);
         new MosaicRoll.Profile(folder).Save(old);
 

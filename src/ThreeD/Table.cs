@@ -201,7 +201,8 @@ namespace MosaicRoll.ThreeD {
 
         /// <summary>
         /// Returns a cell or slot id, or -1. Every mesh under the point is visited and the nearest
-        /// registered one wins. boardOnly ignores ids at or above HandStart.
+        /// registered one wins. boardOnly ignores ids at or above HandStart. Callers pass it during a
+        /// drag, so the dragged hand die, still registered under its slot, is never the drop target.
         /// </summary>
         public int Pick(Point point, bool boardOnly = false) {
             if (point.X < 0 || point.Y < 0 || point.X >= View.ActualWidth || point.Y >= View.ActualHeight) return -1;

@@ -215,7 +215,7 @@ namespace MosaicRoll
         public Run Load()
         {
             SaveRecord record = Latest();
-            return record == null ? (Run)null : record.Run;
+            return record == null ? null : record.Run;
         }
 
         private SaveRecord Latest()

@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
-using Ceramic = MosaicRoll.Die;
 
 namespace MosaicRoll.ThreeD;
 
@@ -1150,7 +1149,7 @@ sealed class Game3D : Window
             Width = 44, Height = 44, CornerRadius = new CornerRadius(5),
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
             BorderThickness = new Thickness(1), BorderBrush = Gold,
-            Background = die == null ? (Brush)new ImageBrush(tileArt) : Meshes.Solid(glazes[(int)die.Glaze])
+            Background = die == null ? new ImageBrush(tileArt) : Meshes.Solid(glazes[(int)die.Glaze])
         };
         if (die != null)
         {

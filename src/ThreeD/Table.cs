@@ -349,8 +349,8 @@ namespace MosaicRoll.ThreeD {
                     else { Delete(piece); dice.Remove(current.Key); }
                 }
             }
-            foreach (var state2 in active) {
-                Die die = state2.Key; int target = state2.Value; Piece piece;
+            foreach (var entry in active) {
+                Die die = entry.Key; int target = entry.Value; Piece piece;
                 if (!dice.TryGetValue(die, out piece)) {
                     piece = Create(die, target); dice.Add(die, piece);
                     // Rolled hand dice start one after another, Slot*.075 apart. Tick clamps t at
@@ -466,13 +466,13 @@ namespace MosaicRoll.ThreeD {
         /// at (91, 91). Each pip is drawn over a darker disc offset 1.4 down.
         /// </summary>
         private static BitmapSource FaceTexture(int glaze, int value, bool stone) {
-            int[] disk = new int[] { 0x5D9CCA, 0xDDAE58, 0x79AF93, 0xCE7E69 }, field = new int[] { 0x255B9B, 0xB77124, 0x357A61, 0xAD4939 };
+            int[] light = new int[] { 0x5D9CCA, 0xDDAE58, 0x79AF93, 0xCE7E69 }, dark = new int[] { 0x255B9B, 0xB77124, 0x357A61, 0xAD4939 };
             int[][] layouts = new int[7][]; layouts[1] = new int[] { 4 }; layouts[2] = new int[] { 0, 8 };
             layouts[3] = new int[] { 0, 4, 8 }; layouts[4] = new int[] { 0, 2, 6, 8 };
             layouts[5] = new int[] { 0, 2, 4, 6, 8 }; layouts[6] = new int[] { 0, 2, 3, 5, 6, 8 };
             var visual = new DrawingVisual(); using (DrawingContext context = visual.RenderOpen()) {
-                var close = new LinearGradientBrush(Meshes.ColorOf(stone ? 0x9EA6AA : disk[glaze]), Meshes.ColorOf(stone ? 0x626B70 : field[glaze]), 55);
-                context.DrawRectangle(close, null, new Rect(0, 0, 128, 128));
+                var background = new LinearGradientBrush(Meshes.ColorOf(stone ? 0x9EA6AA : light[glaze]), Meshes.ColorOf(stone ? 0x626B70 : dark[glaze]), 55);
+                context.DrawRectangle(background, null, new Rect(0, 0, 128, 128));
                 var outline = new SolidColorBrush(Color.FromArgb(155, 247, 229, 192));
                 context.DrawRoundedRectangle(null, new Pen(outline, 1.5), new Rect(11, 11, 106, 106), 11, 11);
                 for (int i = 0; i < 4; i++) { double x = i % 2 == 0 ? 22 : 106, y = i < 2 ? 22 : 106; context.DrawEllipse(outline, null, new Point(x, y), 3, 3); context.DrawEllipse(null, new Pen(outline, 1.2), new Point(x, y), 6.6, 6.6); }

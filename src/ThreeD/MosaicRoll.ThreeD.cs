@@ -465,9 +465,9 @@ sealed class Game3D : Window
         var picked = table.Pick(point, false);
         // Pick ids of 10 and above are hand slots; for example 12 is slot 2. Ids from 0 up are
         // board cells, and negative means nothing was hit.
-        if (picked >= 10)
+        if (picked >= Table.HandStart)
         {
-            var slot = picked - 10;
+            var slot = picked - Table.HandStart;
             if (run.Hand[slot] != null)
             {
                 dragSlot = slot; down = point;
@@ -634,10 +634,10 @@ sealed class Game3D : Window
         if (moved)
         {
             if (focus < 0) focus = 0;
-            else if (e.Key == Key.Left && focus % 3 > 0) focus--;
-            else if (e.Key == Key.Right && focus % 3 < 2) focus++;
-            else if (e.Key == Key.Up && focus >= 3) focus -= 3;
-            else if (e.Key == Key.Down && focus + 3 < run.Board.Length) focus += 3;
+            else if (e.Key == Key.Left && focus % Run.Columns > 0) focus--;
+            else if (e.Key == Key.Right && focus % Run.Columns < Run.Columns - 1) focus++;
+            else if (e.Key == Key.Up && focus >= Run.Columns) focus -= Run.Columns;
+            else if (e.Key == Key.Down && focus + Run.Columns < run.Board.Length) focus += Run.Columns;
             table.View.Focus();
             // Mouse hover is cleared so the keyboard highlight is the only one shown.
             SetHover(-1);
@@ -838,7 +838,7 @@ sealed class Game3D : Window
         Button(hud, "‹  Pausa", 34, 41, 100, 38, () => ChangePage(Page.Pause));
         // Romans is indexed by run.Stage, so this expects stages 0 to 2; stage 1 reads "MOSAICO II
         // DE III".
-        Text(hud, "MOSAICO " + Romans[run.Stage] + " DE III  ·  " + run.Rows + " × " + 3, 155, 23, 12, Gold, false, true);
+        Text(hud, "MOSAICO " + Romans[run.Stage] + " DE III  ·  " + run.Rows + " × " + Run.Columns, 155, 23, 12, Gold, false, true);
         Text(hud, Run.StageNames[run.Stage], 152, 43, 43, Ivory, true);
         for (var i = 0; i < 3; i++)
         {
@@ -875,11 +875,11 @@ sealed class Game3D : Window
         var mold = run.Perks.Contains(Perk.Mold) ? 4 : 0;
         var bonuses = new[]
         {
-            3 + (run.Perks.Contains(Perk.Relief) ? 2 : 0),
-            6,
-            12 + mold,
-            10 + mold + (run.Perks.Contains(Perk.Acanthus) ? 5 : 0),
-            8 + (run.Perks.Contains(Perk.Pigment) ? 4 : 0)
+            Run.LinePoints + (run.Perks.Contains(Perk.Relief) ? 2 : 0),
+            Run.PairPoints,
+            Run.TrioPoints + mold,
+            Run.RunPoints + mold + (run.Perks.Contains(Perk.Acanthus) ? 5 : 0),
+            Run.ColorPoints + (run.Perks.Contains(Perk.Pigment) ? 4 : 0)
         };
         // Example faces drawn beside each combination name; null leaves a gap, so the pair row
         // shows two faces.
@@ -924,7 +924,7 @@ sealed class Game3D : Window
             : run.LastScore > 0 ? "Última jugada · +" + run.LastScore
             : "Coloca un dado para ver sus puntos";
         Text(hud, detail, 940, 573, 14, Muted, false, false, 306);
-        Text(hud, run.Placed + " de " + 4 + " dados colocados", 940, 611, 13, Muted);
+        Text(hud, run.Placed + " de " + Run.HandSize + " dados colocados", 940, 611, 13, Muted);
         // Scoring needs the game to be ready and the preview to count at least one placed die.
         Button(hud, "Puntuar jugada", 940, 646, 306, 56, Commit, true, Ready && preview.Count > 0);
         Text(hud, Hint(), 34, 718, 15, Ivory, false, false, 586);
@@ -1011,7 +1011,7 @@ sealed class Game3D : Window
             return "Coloca tu " + die.Value + " de " + Run.GlazeNames[(int)die.Glaze].ToLowerInvariant() + ".";
         }
         if (run.Full && run.Placed == 0) return "El tablero está lleno. Usa el cincel para abrir una casilla.";
-        if (run.Full || run.Placed == 4) return "Puntúa la jugada o retira un dado para cambiarlo.";
+        if (run.Full || run.Placed == Run.HandSize) return "Puntúa la jugada o retira un dado para cambiarlo.";
         if (run.Placed > 0) return "Coloca otro dado o puntúa la jugada.";
         return "Arrastra hasta cuatro dados a las casillas.";
     }
@@ -1104,7 +1104,7 @@ sealed class Game3D : Window
         Put(overlay, purse, 923, 108, 167, 49);
         Text(overlay, "Azulejos de poder", 187, 211, 25, Ivory, true);
         Text(overlay, "Dados para tu bolsa", 653, 211, 25, Ivory, true);
-        Text(overlay, run.Perks.Count + " de " + 3 + " equipados", 187, 247, 14, Muted);
+        Text(overlay, run.Perks.Count + " de " + Run.MaxTiles + " equipados", 187, 247, 14, Muted);
         Text(overlay, run.Bag.Count + " dados en la bolsa", 653, 247, 14, Muted);
         // perk is declared inside the loop body, so each card's lambda captures its own value.
         for (var i = 0; i < run.TileStock.Length; i++)

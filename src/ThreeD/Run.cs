@@ -220,7 +220,7 @@ namespace MosaicRoll.ThreeD
         {
             // New builds a fresh stage-0 bag, and the old fields are then copied over it. Rows is
             // rebuilt from the old board length, and Gold is not copied.
-            Run run = New(random); run.Stage = previous.Stage; run.Rows = previous.Board.Length / 3; run.Points = previous.Points; run.Turns = previous.Turns; run.Chisels = previous.Chisels; run.LastScore = previous.LastScore; run.LegacyGoal = previous.Goal; run.Phase = (Phase)previous.Phase;
+            Run run = New(random); run.Stage = previous.Stage; run.Rows = previous.Board.Length / Columns; run.Points = previous.Points; run.Turns = previous.Turns; run.Chisels = previous.Chisels; run.LastScore = previous.LastScore; run.LegacyGoal = previous.Goal; run.Phase = (Phase)previous.Phase;
             run.Perks = previous.Perks.Select(perk => (Perk)perk).ToList(); run.Results = new List<int>(previous.Results);
             List<int> free = Enumerable.Range(0, run.Bag.Count).ToList();
             // Each old die claims a bag id. It takes the first free bag die of the same glaze,
@@ -245,7 +245,7 @@ namespace MosaicRoll.ThreeD
         }
         public bool IsValid()
         {
-            if (Stage < 0 || Stage >= Goals.Length || Rows < 2 || Rows > 3 || Points < 0 || Turns < 0 || Turns > 4 || Chisels < 0 || Chisels > 3 || Gold < 0 || Board == null || Board.Length != Rows * Columns || Hand == null || Hand.Length != HandSize || Bag == null || Bag.Count < TrioPoints || Perks == null || Results == null || !Enum.IsDefined(typeof(Phase), Phase)) return false;
+            if (Stage < 0 || Stage >= Goals.Length || Rows < 2 || Rows > 3 || Points < 0 || Turns < 0 || Turns > 4 || Chisels < 0 || Chisels > 3 || Gold < 0 || Board == null || Board.Length != Rows * Columns || Hand == null || Hand.Length != HandSize || Bag == null || Bag.Count < 12 || Perks == null || Results == null || !Enum.IsDefined(typeof(Phase), Phase)) return false;
             if (Perks.Count > MaxTiles || Perks.Distinct().Count() != Perks.Count || Perks.Any(perk => !Enum.IsDefined(typeof(Perk), perk))) return false;
             // Results gains one entry per cleared stage, so in Shop or Won it already includes the
             // current stage.

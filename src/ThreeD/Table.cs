@@ -99,7 +99,7 @@ namespace MosaicRoll.ThreeD {
             Add(Meshes.Box(4.83, .245, 1.27, .11, cobalt), 0, -.217, 2.83);
             Add(Meshes.Box(4.68, .073, 1.11, .034, darkGold), 0, -.077, 2.83);
             Add(Meshes.Box(4.56, .085, 1.018, .035, slate), 0, -.042, 2.83);
-            for (int slot = 0; slot < 4; slot++) {
+            for (int slot = 0; slot < Run.HandSize; slot++) {
                 Point3D at = SlotBase(slot); var well = Meshes.Box(.99, .1, .92, .043, Meshes.Matte(0x273C51));
                 // Each well's meshes are registered as HandStart+slot, so clicking an empty well
                 // still picks the slot.
@@ -131,7 +131,7 @@ namespace MosaicRoll.ThreeD {
             board.Children.Add(Meshes.At(Meshes.Box(4.7, .36, 4.7 - crop, .15, cobalt), Meshes.Point(0, -.105, center)));
             board.Children.Add(Meshes.At(Meshes.Box(4.58, .077, 4.58 - crop, .031, darkGold), Meshes.Point(0, .058, center)));
             board.Children.Add(Meshes.At(Meshes.Box(4.44, .12, 4.44 - crop, .05, slate), Meshes.Point(0, .118, center)));
-            for (int i = 0; i < rows * 3; i++) {
+            for (int i = 0; i < rows * Run.Columns; i++) {
                 Point3D at = CellBase(i); var tile = Meshes.At(Meshes.Box(1.28, .175, 1.28, .058, porcelain, clay, clay, clay, clay, clay), Meshes.Point(at.X, .261, at.Z));
                 board.Children.Add(tile); Register(tile, i); rims[i] = Outline(1.18, at.X, .358, at.Z);
             }
@@ -170,7 +170,7 @@ namespace MosaicRoll.ThreeD {
         /// last row always lands at z = 1.055. For example, with rows 3, cell 4 is at (0, .35,
         /// -.31).
         /// </summary>
-        private Point3D CellBase(int cell) { return Meshes.Point((cell % 3 - 1) * 1.365, .35, -.31 + (cell / 3 + 2 - rows) * 1.365); }
+        private Point3D CellBase(int cell) { return Meshes.Point((cell % Run.Columns - 1) * 1.365, .35, -.31 + (cell / Run.Columns + 2 - rows) * 1.365); }
         /// <summary>
         /// Slots are 1.105 apart and centered on x = 0: -1.6575, -.5525, .5525 and 1.6575.
         /// </summary>
@@ -238,7 +238,7 @@ namespace MosaicRoll.ThreeD {
                 }
             if (result >= 0) return result;
             Point3D plane = PointOnPlane(point, .349);
-            for (int i = 0; i < rows * 3; i++) { Point3D at = CellBase(i); if (Math.Abs(plane.X - at.X) < .64 && Math.Abs(plane.Z - at.Z) < .64) return i; }
+            for (int i = 0; i < rows * Run.Columns; i++) { Point3D at = CellBase(i); if (Math.Abs(plane.X - at.X) < .64 && Math.Abs(plane.Z - at.Z) < .64) return i; }
             return -1;
         }
         /// <summary>
@@ -291,7 +291,7 @@ namespace MosaicRoll.ThreeD {
         /// For a column match, Axis is the column and index steps through rows (index*3+Axis). For
         /// a row match it is the reverse.
         /// </summary>
-        private Point3D MatchCell(Match match, int index) { return CellBase(match.Column ? index * 3 + match.Axis : match.Axis * 3 + index); }
+        private Point3D MatchCell(Match match, int index) { return CellBase(match.Column ? index * Run.Columns + match.Axis : match.Axis * Run.Columns + index); }
         /// <summary>
         /// Draws two parallel rails along each scored line. The length is the distance between the
         /// end cell centers plus 1.31, so the rails cover the full end tiles. They sit ±.639 to
@@ -337,7 +337,7 @@ namespace MosaicRoll.ThreeD {
         public void Sync(Run state, double now, bool roll = false, bool dissolve = false, IEnumerable<Match> scored = null) {
             run = state; ConfigureBoard(state.Rows);
             var active = new Dictionary<Die, int>(); for (int i = 0; i < state.Board.Length; i++) if (state.Board[i] != null) active.Add(state.Board[i], i);
-            for (int i = 0; i < 4; i++) if (state.Hand[i] != null) active.Add(state.Hand[i], HandStart + i);
+            for (int i = 0; i < Run.HandSize; i++) if (state.Hand[i] != null) active.Add(state.Hand[i], HandStart + i);
             // ToArray is needed because dice may be removed inside the loop.
             foreach (var current in dice.ToArray()) {
                 Piece piece = current.Value;
